@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using Avalonia;
 using Avalonia.Controls.ApplicationLifetimes;
-using Avalonia.Data.Core.Plugins;
 using Avalonia.Markup.Xaml;
 using System.Linq;
 using MarkdownPreview.Services;
@@ -28,8 +27,6 @@ public class App : Application
                 ? Avalonia.Styling.ThemeVariant.Dark
                 : Avalonia.Styling.ThemeVariant.Light;
 
-            // Avoid duplicate validations from both CommunityToolkit and Avalonia.
-            DisableAvaloniaDataAnnotationValidation();
             // İlk çalıştırmada .md dosya türü association'ını kullanıcı hesabına kaydet
             // (kullanıcı çift tıkladığında uygulama otomatik olarak açılsın).
             if (OperatingSystem.IsWindows())
@@ -73,15 +70,5 @@ public class App : Application
         }
 
         base.OnFrameworkInitializationCompleted();
-    }
-
-    private static void DisableAvaloniaDataAnnotationValidation()
-    {
-        // The matches are copied with ToArray so that removing them does not change the collection
-        // while it is being enumerated.
-        foreach (var plugin in BindingPlugins.DataValidators.OfType<DataAnnotationsValidationPlugin>().ToArray())
-        {
-            BindingPlugins.DataValidators.Remove(plugin);
-        }
     }
 }

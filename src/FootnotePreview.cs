@@ -47,7 +47,7 @@ internal static class FootnotePreview
         }
         // The document is parsed only when candidates exist. The regions come back sorted and
         // non-overlapping, as IsInside requires.
-        List<(int Start, int End)> code = FindVerbatimRegions(Markdown.Parse(markdown, Pipeline));
+        List<(int Start, int End)> code = FindVerbatimRegions(Markdig.Markdown.Parse(markdown, Pipeline));
         var splits = new List<int>();
         foreach (Match reference in references)
         {
@@ -158,7 +158,7 @@ internal static class FootnotePreview
         // All offsets below refer to preparedMarkdown, so every slice must use it rather than
         // markdown.
         string preparedMarkdown = SeparateAdjacentReferences(markdown);
-        MarkdownDocument document = Markdown.Parse(preparedMarkdown, Pipeline);
+        MarkdownDocument document = Markdig.Markdown.Parse(preparedMarkdown, Pipeline);
         var definitions = document.Descendants<FootnoteLinkReferenceDefinition>().ToList();
         if (definitions.Count == 0)
         {

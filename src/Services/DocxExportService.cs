@@ -39,7 +39,7 @@ public sealed class DocxExportService : IDocxExportService
     {
         var pipeline = new MarkdownPipelineBuilder().UseAdvancedExtensions().Build();
         var safeMarkdown = FootnotePreview.SeparateAdjacentReferences(markdown ?? string.Empty);
-        var document = Markdown.Parse(safeMarkdown, pipeline);
+        var document = Markdig.Markdown.Parse(safeMarkdown, pipeline);
 
         ExportHelpers.WriteViaTempFile(outputPath, path => Write(document, path));
     }
@@ -830,7 +830,7 @@ public sealed class DocxExportService : IDocxExportService
                     ? children
                     : new OpenXmlElement[] { new Hyperlink(children) { Anchor = url[1..], History = true } };
 
-            case ExportHelpers.LinkKind.External:
+            case ExportHelpers.LinkKind.Web:
             case ExportHelpers.LinkKind.Relative:
                 try
                 {

@@ -7,9 +7,9 @@ using Markdig.Extensions.TaskLists;
 using Markdig.Syntax;
 using Markdig.Extensions.Tables;
 using Markdig.Syntax.Inlines;
-using MigraDoc.DocumentObjectModel;
-using MigraDoc.Rendering;
-using PdfSharp.Fonts;
+using MigraDocCore.DocumentObjectModel;
+using MigraDocCore.Rendering;
+using PdfSharpCore.Fonts;
 using System.Text;
 
 namespace MarkdownPreview.Services;
@@ -37,7 +37,7 @@ public sealed class PdfExportService : IPdfExportService
         // over from one export to the next.
         var pipeline = new MarkdownPipelineBuilder().UseAdvancedExtensions().Build();
         var source = FootnotePreview.Transform(markdown ?? string.Empty);
-        var ast = Markdown.Parse(source, pipeline);
+        var ast = Markdig.Markdown.Parse(source, pipeline);
 
         var document = new Document();
         DefineStyles(document);
@@ -52,7 +52,7 @@ public sealed class PdfExportService : IPdfExportService
         foreach (var block in ast)
             RenderBlock(block, section.Elements);
 
-        var renderer = new PdfDocumentRenderer { Document = document };
+        var renderer = new PdfDocumentRenderer(unicode: true) { Document = document };
         renderer.RenderDocument();
 
         // The PDF is fully rendered in memory before anything is written, so a rendering error
@@ -75,6 +75,8 @@ public sealed class PdfExportService : IPdfExportService
     /// <summary>Sistem Arial ve Consolas yazı tipleri (Fonts klasöründeki .ttf dosyaları).</summary>
     private sealed class WindowsFontResolver : IFontResolver
     {
+        public string DefaultFontName => "Arial";
+
         public FontResolverInfo? ResolveTypeface(string familyName, bool isBold, bool isItalic)
         {
             string face;

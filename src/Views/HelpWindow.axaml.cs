@@ -7,7 +7,7 @@ using Markdown.Avalonia;
 
 namespace MarkdownPreview.Views;
 
-public class HelpWindow : Window
+public partial class HelpWindow : Window
 {
     private const string HelpText =
         "# MediMD Editör — Kullanım Kılavuzu\r\n" +
@@ -73,25 +73,9 @@ public class HelpWindow : Window
         "- **Word (.docx):** Başlık, kalın/italik, listeler, tablolar, kod blokları, alıntı ve bağlantılar korunur.\r\n" +
         "- **PDF:** A4 sayfa düzeni; kod blokları monospace olduğundan ASCII şemalar hizalı çıkar.";
 
-    [System.CodeDom.Compiler.GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "11.3.17.0")]
-    internal Markdown.Avalonia.MarkdownScrollViewer HelpContent;
-
     public HelpWindow()
     {
         InitializeComponent();
         HelpContent.Markdown = HelpText;
-    }
-
-    [System.CodeDom.Compiler.GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "11.3.17.0")]
-    [System.Diagnostics.CodeAnalysis.ExcludeFromCodeCoverage]
-    public void InitializeComponent(bool loadXaml = true)
-    {
-        if (loadXaml)
-        {
-            Avalonia.Markup.Xaml.AvaloniaXamlLoader.Load(this);
-        }
-
-        var nameScope = this.FindNameScope();
-        HelpContent = nameScope?.Find<Markdown.Avalonia.MarkdownScrollViewer>("HelpContent");
     }
 }

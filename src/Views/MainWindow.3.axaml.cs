@@ -36,6 +36,23 @@ public partial class MainWindow : Window
     public MainWindow()
     {
         InitializeComponent();
+        _editor = Editor;
+        _preview = Preview;
+        _findBar = FindBar;
+        _searchBox = SearchBox;
+        _replaceBox = ReplaceBox;
+        _matchLabel = MatchLabel;
+
+        Closing += OnWindowClosing;
+        DataContextChanged += OnDataContextChanged;
+        Loaded += OnLoaded;
+        // Tunnel phase, so Ctrl+F reaches the window's find bar before the editor's own search
+        // panel takes it.
+        AddHandler(KeyDownEvent, OnWindowKeyDown, RoutingStrategies.Tunnel);
+        _editor.TextChanged += OnEditorTextChanged;
+        _editor.TextArea.Caret.PositionChanged += OnCaretPositionChanged;
+        _editor.TextArea.TextView.ScrollOffsetChanged += OnEditorScrolled;
+        _editor.AddHandler(KeyDownEvent, OnEditorTunnelKeyDown, RoutingStrategies.Tunnel);
     }
 
     private void InitializeComponent()
@@ -179,7 +196,7 @@ public partial class MainWindow : Window
         Resource(noRecentText, TextBlock.ForegroundProperty, "AppMuted");
         var recentList = new ItemsControl
         {
-            ItemTemplate = CreateRecentFileTemplate()
+            ItemTemplate = RecentFileTemplate
         };
         recentList.Bind(ItemsControl.ItemsSourceProperty, new Binding("RecentFiles"));
         // The flyout holds both the empty-state text and the list; the list simply shows nothing
@@ -218,7 +235,7 @@ public partial class MainWindow : Window
         right.Children.Add(pdfButton);
 
         var wordButton = IconButton("accent", "\uE898", "Word'e Aktar", "Gerçek bir .docx dosyası üret", Brushes.White);
-        wordButton.Bind(Button.CommandProperty, new Binding("ExportWordCommand"));
+        wordButton.Bind(Button.CommandProperty, new Binding("ExportDocxCommand"));
         right.Children.Add(wordButton);
 
         right.Children.Add(VerticalDivider());
@@ -484,9 +501,9 @@ public partial class MainWindow : Window
         panes.Children.Add(splitter);
 
         Preview = Named(scope, "Preview", new MarkdownScrollViewer());
-        // The preview is bound to MarkdownText, so it rerenders whenever the view model raises a
-        // change for that property.
-        Preview.Bind(MarkdownScrollViewer.MarkdownProperty, new Binding("MarkdownText"));
+        // The preview is bound to PreviewMarkdown, which the view model refreshes 350 ms after the
+        // last edit, with footnote references already turned into superscripts.
+        Preview.Bind(MarkdownScrollViewer.MarkdownProperty, new Binding("PreviewMarkdown"));
         Preview.MarkdownStyleName = "GithubLike";
         Preview.SelectionEnabled = true;
         Preview.Margin = new Thickness(30, 24, 24, 24);
@@ -503,8 +520,9 @@ public partial class MainWindow : Window
             }
         });
 
-        // The page stays white in both themes, so the preview always reads like paper; only the
-        // desk around it follows the AppDesk resource.
+        // The page stays white in both themes, so the preview always reads like paper, and its text
+        // keeps the light variant's dark colours; only the desk around it follows the AppDesk
+        // resource.
         var page = new Border
         {
             Background = Brushes.White,
@@ -513,7 +531,7 @@ public partial class MainWindow : Window
             BorderBrush = Hex("#E2E4E8"),
             BorderThickness = new Thickness(1),
             BoxShadow = BoxShadows.Parse("0 6 22 0 #22000000"),
-            Child = Preview
+            Child = new ThemeVariantScope { RequestedThemeVariant = ThemeVariant.Light, Child = Preview }
         };
 
         var desk = new Border

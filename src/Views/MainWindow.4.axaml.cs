@@ -44,7 +44,7 @@ public partial class MainWindow : Window
 
     private void SetHeading(int level)
     {
-        // Level 2 gives the format "## {0}".
-        _vm?.ApplyToSelection($"{new string('#', level)} {{0}}", "Başlık", true);
+        // Level 2 turns every selected line into "## line".
+        TransformSelectedLines(lines => lines.Select(l => SetHeading(l, level)).ToArray());
     }
 }

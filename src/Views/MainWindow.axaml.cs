@@ -808,7 +808,7 @@ public partial class MainWindow : Window
     {
         // The heading level comes from the button's Tag; 1 when it is missing.
         var level = int.TryParse((sender as Control)?.Tag?.ToString(), out var parsed) ? parsed : 1;
-        TransformSelectedLines(lines => lines.Select(l => SetHeading(l, level)).ToArray());
+        SetHeading(level);
     }
 
     private void OnBulletList(object? sender, RoutedEventArgs e) => TransformSelectedLines(ToggleBullets);

@@ -1,0 +1,8 @@
+namespace MarkdownPreview.Services;
+
+public enum UnsavedChoice { Save, Discard, Cancel }
+
+public interface IDialogService
+{
+    Task<UnsavedChoice> ConfirmUnsavedAsync(string documentName);
+}
