@@ -60,10 +60,11 @@ public class App : Application
             // CLI argümanı varsa dosyayı aç
             var filePath = desktop.Args?.FirstOrDefault(a => !a.StartsWith('-'));
             // Only the first argument not starting with '-' is used. A path to a file that does
-            // not exist is ignored without a message.
+            // not exist is ignored without a message. A relative path is made full, so the recent
+            // list keeps a path that still opens from another working folder.
             if (!string.IsNullOrWhiteSpace(filePath) && File.Exists(filePath))
             {
-                vm.OpenPath(filePath);
+                vm.OpenPath(Path.GetFullPath(filePath));
             }
 
             desktop.MainWindow = mainWindow;

@@ -11,11 +11,12 @@ public class ExportTests
 
     private const string Sample =
         "# Başlık şğıİ\n\nMetin **kalın** *italik* `kod` ve [bağlantı](https://example.com)[^1].\n\n" +
+        "[bölüm](#ikinci) [dosya](docs/a.md) [betik](javascript:alert(1))\n\n" +
         "- bir\n  - iç\n- iki\n\n3. üç\n4. dört\n\n> alıntı\n\n| Ad | Değer |\n| --- | --- |\n| Çiğdem | 1 |\n\n" +
         "```\nkod bloğu\n```\n\n---\n\n## İkinci\n\n[^1]: Kaynak [adres](https://example.org).\n";
 
     [Fact]
-    public void Word_export_of_every_element_is_valid_Open_XML()
+    public void Word_export_is_valid_Open_XML_with_links_by_kind_and_real_footnotes()
     {
         var path = Target("hepsi.docx");
         new DocxExportService().Export(Sample, path);
@@ -25,7 +26,12 @@ public class ExportTests
         var body = doc.MainDocumentPart!.Document!.Body!;
         Assert.Equal([0, 1], body.Descendants<OutlineLevel>().Select(o => o.Val!.Value));
         Assert.Single(body.Descendants<Table>());
-        Assert.Contains(doc.MainDocumentPart.FootnotesPart!.HyperlinkRelationships, r => r.Uri.Host == "example.org");
+        Assert.Equal(["https://example.com", "docs/a.md"], doc.MainDocumentPart.HyperlinkRelationships.Select(r => r.Uri.OriginalString));
+        Assert.Equal("ikinci", body.Descendants<Hyperlink>().Single(h => h.Anchor is not null).Anchor!.Value);
+        Assert.Single(body.Descendants<FootnoteReference>());
+        var note = doc.MainDocumentPart.FootnotesPart!.Footnotes!.Elements<Footnote>().Single(f => f.Id!.Value > 0);
+        Assert.Equal("Kaynak adres.", note.InnerText.Trim());
+        Assert.Contains(doc.MainDocumentPart.FootnotesPart.HyperlinkRelationships, r => r.Uri.Host == "example.org");
     }
 
     [Fact]
@@ -48,19 +54,5 @@ public class ExportTests
         var output = process.StandardOutput.ReadToEnd();
         process.WaitForExit();
         return output;
-    }
-
-    [Fact]
-    public void Word_export_writes_hyperlinks_and_real_footnotes()
-    {
-        var path = Target("belge.docx");
-        new DocxExportService().Export("# Başlık\n\n[site](https://example.com) ve dipnot[^1].\n\n[^1]: Kaynak metni.\n", path);
-
-        using var doc = WordprocessingDocument.Open(path, false);
-        var main = doc.MainDocumentPart!;
-        Assert.Contains(main.HyperlinkRelationships, r => r.Uri.ToString() == "https://example.com/");
-        Assert.Single(main.Document!.Body!.Descendants<FootnoteReference>());
-        var note = main.FootnotesPart!.Footnotes!.Elements<Footnote>().Single(f => f.Id!.Value > 0);
-        Assert.Contains("Kaynak metni.", note.InnerText);
     }
 }

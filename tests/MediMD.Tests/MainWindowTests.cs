@@ -14,7 +14,10 @@ public class MainWindowTests
     public void Start_with_a_file_loads_it_into_editor_preview_title_and_status()
     {
         var path = TestApp.TempFile("notlar.md", "# Başlık\n\nMetin[^1].\n\n[^1]: Kaynak.\n");
-        var window = TestApp.Start(path);
+        var workingFolder = Environment.CurrentDirectory;
+        Environment.CurrentDirectory = Path.GetDirectoryName(path)!;
+        var window = TestApp.Start("notlar.md");
+        Environment.CurrentDirectory = workingFolder;
         var vm = window.Vm();
         TestApp.Wait(400);
 
