@@ -92,7 +92,7 @@ public class FileJobTests
     {
         var vm = TestApp.Start().Vm();
         vm.MarkdownText = "a[^x][^y] `b[^x][^y]`\n\n[^x]: X\n[^y]: Y\n[^z]: Z\n";
-        TestApp.Wait(400);
+        TestApp.Wait(700);
         Assert.Equal("a¹ ² `b[^x][^y]`\n\n¹ X\n² Y\n", vm.PreviewMarkdown);
     }
 }

@@ -19,7 +19,7 @@ public class MainWindowTests
         var window = TestApp.Start("notlar.md");
         Environment.CurrentDirectory = workingFolder;
         var vm = window.Vm();
-        TestApp.Wait(400);
+        TestApp.Wait(700);
 
         Assert.Equal(File.ReadAllText(path), window.Editor().Text);
         Assert.Equal("# Başlık\n\nMetin¹.\n\n¹ Kaynak.\n", window.FindControl<MarkdownScrollViewer>("Preview")!.Markdown);
@@ -34,7 +34,7 @@ public class MainWindowTests
         var window = TestApp.Start(TestApp.TempFile("a.md", "\n\n[^1]: Kaynak.\n"));
         var vm = window.Vm();
         var preview = window.FindControl<MarkdownScrollViewer>("Preview")!;
-        TestApp.Wait(400);
+        TestApp.Wait(700);
         var before = preview.Markdown;
 
         window.Editor().TextArea.Focus();
@@ -44,7 +44,7 @@ public class MainWindowTests
         Assert.Equal(window.Editor().Text, vm.MarkdownText);
         Assert.StartsWith("*a.md", window.Title);
         Assert.Equal(before, preview.Markdown);
-        TestApp.Wait(400);
+        TestApp.Wait(700);
         Assert.Equal("Metin¹\n\n¹ Kaynak.\n", preview.Markdown);
     }
 

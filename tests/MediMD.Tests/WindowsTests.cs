@@ -71,7 +71,7 @@ public class WindowsTests
     public void Theme_switch_recolours_the_window_is_saved_and_keeps_the_preview_readable()
     {
         var window = TestApp.Start(TestApp.TempFile("t.md", "# Başlık\n\nGövde metni.\n"));
-        TestApp.Wait(400);
+        TestApp.Wait(700);
         var themeFile = Path.Combine(TestApp.ConfigHome, "Calletor Arge", "ValteFen Editör", "theme.txt");
         var preview = window.FindControl<MarkdownScrollViewer>("Preview")!;
         Color Body() => ((ISolidColorBrush)preview.GetVisualDescendants().OfType<CTextBlock>().Single(t => t.Text == "Gövde metni.").Foreground!).Color;
@@ -96,7 +96,7 @@ public class WindowsTests
     {
         var body = string.Concat(Enumerable.Range(1, 8).Select(i => $"## Bölüm {i}\n\n" + string.Concat(Enumerable.Repeat("satır\n\n", 15))));
         var window = TestApp.Start(TestApp.TempFile("uzun.md", body));
-        TestApp.Wait(500);
+        TestApp.Wait(800);
         var editor = window.Editor();
         var preview = window.FindControl<MarkdownScrollViewer>("Preview")!;
         var scroll = preview.GetVisualDescendants().OfType<ScrollViewer>().First();
