@@ -22,7 +22,7 @@ public class MainWindowTests
         TestApp.Wait(700);
 
         Assert.Equal(File.ReadAllText(path), window.Editor().Text);
-        Assert.Equal("# Başlık\n\nMetin¹.\n\n¹ Kaynak.\n", window.FindControl<MarkdownScrollViewer>("Preview")!.Markdown);
+        Assert.Equal("# Başlık\n\nMetin¹.\n\n¹ Kaynak.\n", window.Preview().Markdown);
         Assert.Equal("notlar.md — ValteFen Editör", window.Title);
         Assert.Equal("Açıldı: notlar.md", vm.StatusText);
         Assert.Equal(path, vm.RecentFiles[0]);
@@ -33,7 +33,7 @@ public class MainWindowTests
     {
         var window = TestApp.Start(TestApp.TempFile("a.md", "\n\n[^1]: Kaynak.\n"));
         var vm = window.Vm();
-        var preview = window.FindControl<MarkdownScrollViewer>("Preview")!;
+        var preview = window.Preview();
         TestApp.Wait(700);
         var before = preview.Markdown;
 

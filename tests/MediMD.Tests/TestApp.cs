@@ -7,6 +7,7 @@ using Avalonia.Input;
 using Avalonia.VisualTree;
 using Avalonia.Threading;
 using AvaloniaEdit;
+using Markdown.Avalonia;
 using MarkdownPreview;
 using MarkdownPreview.Tests;
 using MarkdownPreview.ViewModels;
@@ -53,6 +54,8 @@ public static class TestApp
     public static MainWindowViewModel Vm(this MainWindow window) => (MainWindowViewModel)window.DataContext!;
 
     public static TextEditor Editor(this MainWindow window) => window.FindControl<TextEditor>("Editor")!;
+
+    public static MarkdownScrollViewer Preview(this MainWindow window) => window.FindControl<MarkdownScrollViewer>("Preview")!;
 
     /// <summary>Lets the dispatcher run for the given time, timers included.</summary>
     public static void Wait(int milliseconds)

@@ -73,7 +73,7 @@ public class WindowsTests
         var window = TestApp.Start(TestApp.TempFile("t.md", "# Başlık\n\nGövde metni.\n"));
         TestApp.Wait(700);
         var themeFile = Path.Combine(TestApp.ConfigHome, "Calletor Arge", "ValteFen Editör", "theme.txt");
-        var preview = window.FindControl<MarkdownScrollViewer>("Preview")!;
+        var preview = window.Preview();
         Color Body() => ((ISolidColorBrush)preview.GetVisualDescendants().OfType<CTextBlock>().Single(t => t.Text == "Gövde metni.").Foreground!).Color;
 
         ClickMenu(window, "Karanlık / Aydınlık mod");
@@ -98,7 +98,7 @@ public class WindowsTests
         var window = TestApp.Start(TestApp.TempFile("uzun.md", body));
         TestApp.Wait(800);
         var editor = window.Editor();
-        var preview = window.FindControl<MarkdownScrollViewer>("Preview")!;
+        var preview = window.Preview();
         var scroll = preview.GetVisualDescendants().OfType<ScrollViewer>().First();
         var heading = window.GetVisualDescendants().OfType<CTextBlock>().Single(t => t.Text == "Bölüm 4");
 
