@@ -2,7 +2,6 @@ using Avalonia.Controls;
 using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
 using Avalonia.Input;
-using Markdown.Avalonia;
 using MarkdownPreview.Services;
 using MarkdownPreview.Views;
 

@@ -7,7 +7,6 @@ using Avalonia.Media;
 using Avalonia.Styling;
 using Avalonia.VisualTree;
 using ColorTextBlock.Avalonia;
-using Markdown.Avalonia;
 using MarkdownPreview.Views;
 
 namespace MarkdownPreview.Tests;
