@@ -81,6 +81,17 @@ public class WindowsTests
         Assert.Equal("dark", File.ReadAllText(themeFile));
         Assert.True(Body().R < 100, "preview text stays dark on its white page");
 
+        Color Label(Window dialog, string text) => ((ISolidColorBrush)dialog.GetVisualDescendants().OfType<TextBlock>().First(t => t.Text == text).Foreground!).Color;
+        window.Editor().Document.Insert(0, "x");
+        window.Click("Yeni");
+        var prompt = window.Open<ConfirmSaveWindow>();
+        Assert.True(Label(prompt, "Vazgeç").R < 100, "the prompt's plain buttons stay dark on white");
+        prompt.Click("Vazgeç");
+        ClickMenu(window, "Hakkında");
+        var about = window.Open<AboutWindow>();
+        Assert.True(Label(about, "Yardım").R < 100, "About's plain buttons stay dark on white");
+        about.Click("Kapat");
+
         TestApp.Start();
         Assert.Equal(ThemeVariant.Dark, Application.Current.RequestedThemeVariant);
 
