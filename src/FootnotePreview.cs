@@ -210,8 +210,8 @@ internal static class FootnotePreview
             if (!definitionLineHasContent)
             {
                 // A '\r' before the break lies inside the replaced range, so it is written back
-                // with the replacement.
-                forcedRanges.Add((definitionStart, firstLineEnd, superscript + (firstLineEnd > 0 && preparedMarkdown[firstLineEnd - 1] == '\r' ? "\r\n" : "\n")));
+                // with the replacement; the '\n' itself stays outside the range.
+                forcedRanges.Add((definitionStart, firstLineEnd, superscript + (firstLineEnd > 0 && preparedMarkdown[firstLineEnd - 1] == '\r' ? "\r" : "")));
             }
             else
             {

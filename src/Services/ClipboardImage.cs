@@ -94,8 +94,9 @@ public static class ClipboardImage
                 ? (int)clrUsed
                 : (bitCount <= 8 ? (1 << bitCount) : 0);
             var colorTable = paletteEntries * 4;
-            // BI_BITFIELDS (3): başlıktan hemen sonra 12 baytlık renk maskesi gelir.
-            var bitfields = compression == 3 ? 12 : 0;
+            // BI_BITFIELDS (3): 40 baytlık başlıktan hemen sonra 12 baytlık renk maskesi gelir;
+            // V4 ve V5 başlıklarında maskeler başlığın içindedir.
+            var bitfields = compression == 3 && headerSize == 40 ? 12 : 0;
             // The offset counts the 14-byte file header: a 40-byte header with BI_BITFIELDS gives
             // 14+40+0+12 = 66.
             var pixelOffset = 14 + headerSize + colorTable + bitfields;

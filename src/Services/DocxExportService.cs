@@ -294,7 +294,7 @@ public sealed class DocxExportService : IDocxExportService
                 container.Append(RenderHeading(heading));
                 break;
             case ParagraphBlock paragraph:
-                container.Append(RenderParagraph(paragraph, inQuote, numId: null, level: 0, firstInItem: false));
+                container.Append(RenderParagraph(paragraph, inQuote, numId: null, level: -1, firstInItem: false));
                 break;
             case ListBlock list:
                 RenderList(list, container, inQuote, level: 0);
@@ -334,7 +334,7 @@ public sealed class DocxExportService : IDocxExportService
                     // through normal rendering, which already indents by 480.
                     if (child is ParagraphBlock paragraph && !inQuote)
                     {
-                        var rendered = RenderParagraph(paragraph, inQuote, numId: null, level: 0, firstInItem: false);
+                        var rendered = RenderParagraph(paragraph, inQuote, numId: null, level: -1, firstInItem: false);
                         // RenderParagraph always attaches properties, so this is never null.
                         var props = rendered.ParagraphProperties!;
                         props.Append(new Indentation { Left = "480" });
@@ -481,9 +481,10 @@ public sealed class DocxExportService : IDocxExportService
         {
             properties.Append(new Indentation { Left = "480" });
         }
-        else if (numId is null && level > 0)
+        else if (numId is null && level >= 0)
         {
-            // Continuation lines inside a list item align under the item text.
+            // Continuation lines inside a list item align under the item text; a paragraph
+            // outside any list comes with level -1.
             properties.Append(new Indentation { Left = (720 * (level + 1)).ToString() });
         }
         paragraph.Append(properties);

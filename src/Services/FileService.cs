@@ -53,6 +53,16 @@ public sealed class FileService : IFileService
         // A document with a known path is saved in place without showing a dialog.
         if (!string.IsNullOrEmpty(existingPath))
         {
+            // A document saved to non-local storage is kept by its URI, so it is found again
+            // through the storage provider and written through its stream.
+            if (Uri.TryCreate(existingPath, UriKind.Absolute, out var uri) && !uri.IsFile
+                && await _owner.StorageProvider.TryGetFileFromPathAsync(uri) is { } stored)
+            {
+                await using var storedStream = await stored.OpenWriteAsync();
+                await using var storedWriter = new StreamWriter(storedStream, encoding);
+                await storedWriter.WriteAsync(content);
+                return existingPath;
+            }
             await TextFileCodec.WriteAtomicAsync(existingPath, content, encoding);
             return existingPath;
         }
@@ -75,11 +85,11 @@ public sealed class FileService : IFileService
         }
 
         // Fallback for non-local storage writes straight into the picked file's stream, with no
-        // temp file step.
+        // temp file step, and returns the file's URI, which has no local path.
         await using var stream = await file.OpenWriteAsync();
         await using var writer = new StreamWriter(stream, encoding);
         await writer.WriteAsync(content);
-        return file.Path.LocalPath;
+        return file.Path.AbsoluteUri;
     }
 
     public async Task<string?> PickDocxTargetAsync(string suggestedName)

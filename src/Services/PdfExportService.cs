@@ -247,9 +247,10 @@ public sealed class PdfExportService : IPdfExportService
         {
             // This makes a hanging indent. The text sits 16pt deeper for each nesting level, and
             // the negative first-line indent pulls the marker 12pt back to the left. For example,
-            // level 1 gives a 32pt left indent with the marker at 20pt.
+            // level 1 gives a 32pt left indent with the marker at 20pt. A paragraph with no marker
+            // is not pulled back, so it starts under the item's text.
             paragraph.Format.LeftIndent = Unit.FromPoint(16 * (level + 1));
-            paragraph.Format.FirstLineIndent = Unit.FromPoint(-12);
+            paragraph.Format.FirstLineIndent = Unit.FromPoint(string.IsNullOrEmpty(marker) ? 0 : -12);
             paragraph.Format.SpaceAfter = "3pt";
             if (!string.IsNullOrEmpty(marker))
                 paragraph.AddText(marker);
@@ -281,7 +282,7 @@ public sealed class PdfExportService : IPdfExportService
                 if (block is ParagraphBlock paragraph)
                 {
                     // Only the first paragraph of an item gets the number or bullet. Later
-                    // paragraphs keep the same hanging indent without a marker, so they line up
+                    // paragraphs keep the same left indent without a marker, so they line up
                     // under the item's text.
                     string marker = !firstParagraph
                         ? string.Empty

@@ -1,4 +1,6 @@
 using System.Diagnostics;
+using System.Globalization;
+using System.Text.RegularExpressions;
 using DocumentFormat.OpenXml.Packaging;
 using DocumentFormat.OpenXml.Wordprocessing;
 using MarkdownPreview.Services;
@@ -12,7 +14,7 @@ public class ExportTests
     private const string Sample =
         "# Başlık şğıİ\n\nMetin **kalın** *italik* `kod` ve [bağlantı](https://example.com)[^1].\n\n" +
         "[bölüm](#ikinci) [dosya](docs/a.md) [betik](javascript:alert(1))\n\n" +
-        "- bir\n  - iç\n- iki\n\n3. üç\n4. dört\n\n> alıntı\n\n| Ad | Değer |\n| --- | --- |\n| Çiğdem | 1 |\n\n" +
+        "- bir\n\n  sürüyor\n  - iç\n- iki\n\n3. üç\n4. dört\n\n> alıntı\n\n| Ad | Değer |\n| --- | --- |\n| Çiğdem | 1 |\n\n" +
         "```\nkod bloğu\n```\n\n---\n\n## İkinci\n\n[^1]: Kaynak [adres](https://example.org).\n";
 
     [Fact]
@@ -26,6 +28,7 @@ public class ExportTests
         var body = doc.MainDocumentPart!.Document!.Body!;
         Assert.Equal([0, 1], body.Descendants<OutlineLevel>().Select(o => o.Val!.Value));
         Assert.Single(body.Descendants<Table>());
+        Assert.Equal("720", body.Descendants<Paragraph>().Single(p => p.InnerText == "sürüyor").ParagraphProperties!.Indentation!.Left!.Value);
         Assert.Equal(["https://example.com", "docs/a.md"], doc.MainDocumentPart.HyperlinkRelationships.Select(r => r.Uri.OriginalString));
         Assert.Equal("ikinci", body.Descendants<Hyperlink>().Single(h => h.Anchor is not null).Anchor!.Value);
         Assert.Single(body.Descendants<FootnoteReference>());
@@ -46,6 +49,10 @@ public class ExportTests
         Assert.Contains("bağlantı¹", text);
         Assert.Contains("¹ Kaynak adres", text);
         Assert.Contains("(A4)", Run("pdfinfo", path));
+        // A list item's second paragraph starts under the item's text, not under its bullet.
+        var words = Run("pdftotext", "-bbox", path, "-");
+        double Left(string word) => double.Parse(Regex.Match(words, $"xMin=\"([\\d.]+)\"[^>]*>{word}<").Groups[1].Value, CultureInfo.InvariantCulture);
+        Assert.InRange(Left("sürüyor") - Left("bir"), -3, 3);
     }
 
     private static string Run(string program, params string[] args)

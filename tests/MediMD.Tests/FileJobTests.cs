@@ -1,5 +1,9 @@
+using System.Reflection;
+using System.Runtime.InteropServices;
 using System.Text;
+using Avalonia;
 using Avalonia.Headless.XUnit;
+using Avalonia.Media.Imaging;
 using MarkdownPreview.Services;
 
 namespace MarkdownPreview.Tests;
@@ -94,5 +98,23 @@ public class FileJobTests
         vm.MarkdownText = "a[^x][^y] `b[^x][^y]`\n\n[^x]: X\n[^y]: Y\n[^z]: Z\n";
         TestApp.Wait(700);
         Assert.Equal("a¹ ² `b[^x][^y]`\n\n¹ X\n² Y\n", vm.PreviewMarkdown);
+    }
+
+    [AvaloniaFact]
+    public void Pasted_DIB_with_a_V5_header_and_bit_masks_keeps_its_pixels()
+    {
+        // Windows-only paste: its DIB → PNG step, on a 2×1 32 bpp image whose masks sit inside
+        // the 124-byte header; the pixels are red, then blue.
+        var dib = new byte[132];
+        foreach (var (offset, value) in new[] { (0, 124u), (4, 2u), (8, 1u), (12, 0x200001u), (16, 3u), (40, 0xFF0000u), (44, 0xFF00u), (48, 0xFFu), (52, 0xFF000000u) })
+            BitConverter.GetBytes(value).CopyTo(dib, offset);
+        new byte[] { 0, 0, 255, 255, 255, 0, 0, 255 }.CopyTo(dib, 124);
+        var toPng = typeof(ClipboardImage).GetMethod("DibToPng", BindingFlags.NonPublic | BindingFlags.Static)!;
+        using var bitmap = new Bitmap(new MemoryStream((byte[])toPng.Invoke(null, [dib])!));
+        var pixels = new byte[8];
+        var handle = GCHandle.Alloc(pixels, GCHandleType.Pinned);
+        bitmap.CopyPixels(new PixelRect(0, 0, 2, 1), handle.AddrOfPinnedObject(), 8, 8);
+        handle.Free();
+        Assert.Equal(new byte[] { 0, 0, 255, 255, 255, 0, 0, 255 }, pixels);
     }
 }
