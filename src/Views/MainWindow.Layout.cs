@@ -23,26 +23,13 @@ namespace MarkdownPreview.Views;
 public partial class MainWindow : Window
 {
     private Button FindButton;
-    private Border FindBar;
-    private TextBox SearchBox;
-    private TextBlock MatchLabel;
     private Button PrevButton;
     private Button NextButton;
     private Button CloseFindButton;
-    private TextBox ReplaceBox;
-    private TextEditor Editor;
-    private MarkdownScrollViewer Preview;
 
     public MainWindow()
     {
         InitializeComponent();
-        _editor = Editor;
-        _preview = Preview;
-        _findBar = FindBar;
-        _searchBox = SearchBox;
-        _replaceBox = ReplaceBox;
-        _matchLabel = MatchLabel;
-
         Closing += OnWindowClosing;
         DataContextChanged += OnDataContextChanged;
         Loaded += OnLoaded;
@@ -327,17 +314,17 @@ public partial class MainWindow : Window
         searchIcon.Width = 16;
         Resource(searchIcon, TextBlock.ForegroundProperty, "AppMuted");
 
-        SearchBox = Named(scope, "SearchBox", new TextBox { Width = 300, Watermark = "Ara…" });
-        SearchBox.TextChanged += OnSearchTextChanged;
-        SearchBox.KeyDown += OnSearchKeyDown;
+        _searchBox = Named(scope, "SearchBox", new TextBox { Width = 300, Watermark = "Ara…" });
+        _searchBox.TextChanged += OnSearchTextChanged;
+        _searchBox.KeyDown += OnSearchKeyDown;
 
-        MatchLabel = Named(scope, "MatchLabel", new TextBlock
+        _matchLabel = Named(scope, "MatchLabel", new TextBlock
         {
             Text = "",
             MinWidth = 64,
             VerticalAlignment = VerticalAlignment.Center
         });
-        Resource(MatchLabel, TextBlock.ForegroundProperty, "AppMuted");
+        Resource(_matchLabel, TextBlock.ForegroundProperty, "AppMuted");
 
         PrevButton = Named(scope, "PrevButton", SmallIconButton("\uE70E", "Önceki (Shift+Enter)"));
         PrevButton.Click += OnFindPrev;
@@ -353,7 +340,7 @@ public partial class MainWindow : Window
             Orientation = Orientation.Horizontal,
             Spacing = 8,
             VerticalAlignment = VerticalAlignment.Center,
-            Children = { searchIcon, SearchBox, MatchLabel, PrevButton, NextButton, CloseFindButton }
+            Children = { searchIcon, _searchBox, _matchLabel, PrevButton, NextButton, CloseFindButton }
         };
 
         var replaceIcon = IconText("\uE8AB", 13);
@@ -362,8 +349,8 @@ public partial class MainWindow : Window
         Resource(replaceIcon, TextBlock.ForegroundProperty, "AppMuted");
         ToolTip.SetTip(replaceIcon, "Değiştir");
 
-        ReplaceBox = Named(scope, "ReplaceBox", new TextBox { Width = 300, Watermark = "Değiştir…" });
-        ReplaceBox.KeyDown += OnReplaceKeyDown;
+        _replaceBox = Named(scope, "ReplaceBox", new TextBox { Width = 300, Watermark = "Değiştir…" });
+        _replaceBox.KeyDown += OnReplaceKeyDown;
 
         var replaceButton = new Button { Content = new TextBlock { Text = "Değiştir", FontSize = 12 } };
         replaceButton.Classes.Add("tool");
@@ -380,12 +367,12 @@ public partial class MainWindow : Window
             Orientation = Orientation.Horizontal,
             Spacing = 8,
             VerticalAlignment = VerticalAlignment.Center,
-            Children = { replaceIcon, ReplaceBox, replaceButton, replaceAllButton }
+            Children = { replaceIcon, _replaceBox, replaceButton, replaceAllButton }
         };
 
         // The find bar starts hidden, and the search and replace rows are shown or hidden together
         // as one Border.
-        FindBar = Named(scope, "FindBar", new Border
+        _findBar = Named(scope, "FindBar", new Border
         {
             IsVisible = false,
             BorderThickness = new Thickness(0, 0, 0, 1),
@@ -396,10 +383,10 @@ public partial class MainWindow : Window
                 Children = { searchRow, replaceRow }
             }
         });
-        DockPanel.SetDock(FindBar, Dock.Top);
-        Resource(FindBar, Border.BackgroundProperty, "AppSurfaceAlt");
-        Resource(FindBar, Border.BorderBrushProperty, "AppBorder");
-        return FindBar;
+        DockPanel.SetDock(_findBar, Dock.Top);
+        Resource(_findBar, Border.BackgroundProperty, "AppSurfaceAlt");
+        Resource(_findBar, Border.BorderBrushProperty, "AppBorder");
+        return _findBar;
     }
 
     private Control BuildStatusBar()
@@ -461,7 +448,7 @@ public partial class MainWindow : Window
 
         // Horizontal scrolling is turned off and WordWrap is on, so long lines wrap inside the
         // pane instead of scrolling sideways.
-        Editor = Named(scope, "Editor", new TextEditor
+        _editor = Named(scope, "Editor", new TextEditor
         {
             FontFamily = new FontFamily("Cascadia Code, Consolas, Menlo, monospace"),
             FontSize = 13.5,
@@ -478,7 +465,7 @@ public partial class MainWindow : Window
             CornerRadius = new CornerRadius(10),
             BorderThickness = new Thickness(1),
             BoxShadow = BoxShadows.Parse("0 2 10 0 #14000000"),
-            Child = Editor
+            Child = _editor
         };
         Resource(editorFrame, Border.BackgroundProperty, "AppSurface");
         Resource(editorFrame, Border.BorderBrushProperty, "AppBorder");
@@ -500,17 +487,17 @@ public partial class MainWindow : Window
         Grid.SetColumn(splitter, 1);
         panes.Children.Add(splitter);
 
-        Preview = Named(scope, "Preview", new MarkdownScrollViewer());
+        _preview = Named(scope, "Preview", new MarkdownScrollViewer());
         // The preview is bound to PreviewMarkdown, which the view model refreshes 350 ms after the
         // last edit, with footnote references already turned into superscripts.
-        Preview.Bind(MarkdownScrollViewer.MarkdownProperty, new Binding("PreviewMarkdown"));
-        Preview.MarkdownStyleName = "GithubLike";
-        Preview.SelectionEnabled = true;
-        Preview.Margin = new Thickness(30, 24, 24, 24);
+        _preview.Bind(MarkdownScrollViewer.MarkdownProperty, new Binding("PreviewMarkdown"));
+        _preview.MarkdownStyleName = "GithubLike";
+        _preview.SelectionEnabled = true;
+        _preview.Margin = new Thickness(30, 24, 24, 24);
         // The selector reaches only TextBlocks of class CodeBlock inside a Border of class
         // CodeBlock, so inline code keeps its own font while fenced blocks get a smaller monospace
         // font with no wrapping.
-        Preview.Styles.Add(new Style(x => x.OfType<Border>().Class("CodeBlock").Descendant().OfType<TextBlock>().Class("CodeBlock"))
+        _preview.Styles.Add(new Style(x => x.OfType<Border>().Class("CodeBlock").Descendant().OfType<TextBlock>().Class("CodeBlock"))
         {
             Setters =
             {
@@ -531,7 +518,7 @@ public partial class MainWindow : Window
             BorderBrush = Hex("#E2E4E8"),
             BorderThickness = new Thickness(1),
             BoxShadow = BoxShadows.Parse("0 6 22 0 #22000000"),
-            Child = new ThemeVariantScope { RequestedThemeVariant = ThemeVariant.Light, Child = Preview }
+            Child = new ThemeVariantScope { RequestedThemeVariant = ThemeVariant.Light, Child = _preview }
         };
 
         var desk = new Border
