@@ -15,7 +15,7 @@ public partial class MainWindowViewModel : ViewModelBase
 {
     private readonly IFileService _fileService;
     private readonly IDialogService _dialogService;
-    private readonly IDocxExportService _exportService;
+    private readonly IDocxExportService _docxExportService;
     private readonly IPdfExportService _pdfExportService;
     /// <summary>
     /// Every save reuses this encoding unless ChooseForSave switches it; a new document resets it
@@ -52,11 +52,11 @@ public partial class MainWindowViewModel : ViewModelBase
     public bool HasRecentFiles => RecentFiles.Count > 0;
 
     public MainWindowViewModel(IFileService fileService, IDialogService dialogService,
-        IDocxExportService exportService, IPdfExportService pdfExportService)
+        IDocxExportService docxExportService, IPdfExportService pdfExportService)
     {
         _fileService = fileService;
         _dialogService = dialogService;
-        _exportService = exportService;
+        _docxExportService = docxExportService;
         _pdfExportService = pdfExportService;
 
         // Yazarken önizlemeyi her tuşta değil, kısa bir beklemeden sonra yenile.
@@ -274,7 +274,7 @@ public partial class MainWindowViewModel : ViewModelBase
             // Read the property on the UI thread; the export runs on a worker thread and only sees
             // this copy.
             var markdown = MarkdownText;
-            await Task.Run(() => _exportService.Export(markdown, target));
+            await Task.Run(() => _docxExportService.Export(markdown, target));
             StatusText = $"Word'e aktarıldı: {Path.GetFileName(target)}";
         }
         catch (Exception ex)
