@@ -97,9 +97,9 @@ public partial class MainWindowViewModel : ViewModelBase
         if (existing is not null) RecentFiles.Remove(existing);
 
         RecentFiles.Insert(0, path);
-        // Keep at most 10 entries, dropping the oldest from the end, and persist after every
-        // change.
-        while (RecentFiles.Count > 10)
+        // Keep at most RecentFilesStore.MaxItems entries, dropping the oldest from the end, and
+        // persist after every change.
+        while (RecentFiles.Count > RecentFilesStore.MaxItems)
             RecentFiles.RemoveAt(RecentFiles.Count - 1);
 
         RecentFilesStore.Save(RecentFiles);
