@@ -714,7 +714,7 @@ public sealed class DocxExportService : IDocxExportService
                 case HtmlInline tag:
                     // The spacing tag between adjacent footnote references becomes a
                     // superscript space.
-                    if (tag.Tag == "<!-- -->"
+                    if (tag.Tag == FootnotePreview.AdjacentSeparator
                         && tag.PreviousSibling is FootnoteLink
                         && tag.NextSibling is FootnoteLink)
                     {
