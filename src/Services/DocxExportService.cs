@@ -336,8 +336,7 @@ public sealed class DocxExportService : IDocxExportService
                     {
                         var rendered = RenderParagraph(paragraph, inQuote, numId: null, level: -1, firstInItem: false);
                         // RenderParagraph always attaches properties, so this is never null.
-                        var props = rendered.ParagraphProperties!;
-                        props.Append(new Indentation { Left = "480" });
+                        rendered.ParagraphProperties!.Append(new Indentation { Left = "480" });
                         container.Append(rendered);
                     }
                     else
@@ -576,8 +575,8 @@ public sealed class DocxExportService : IDocxExportService
 
     private void RenderTable(Markdig.Extensions.Tables.Table table, OpenXmlElement container)
     {
-        var tableWord = new DocumentFormat.OpenXml.Wordprocessing.Table();
-        tableWord.Append(new TableProperties(
+        var wordTable = new DocumentFormat.OpenXml.Wordprocessing.Table();
+        wordTable.Append(new TableProperties(
             new TableWidth { Width = "5000", Type = TableWidthUnitValues.Pct },
             new TableBorders(
                 new TopBorder { Val = BorderValues.Single, Size = 4, Color = "BFBFBF" },
@@ -595,7 +594,7 @@ public sealed class DocxExportService : IDocxExportService
         {
             grid.Append(new GridColumn());
         }
-        tableWord.Append(grid);
+        wordTable.Append(grid);
 
         foreach (var child in table)
         {
@@ -647,10 +646,10 @@ public sealed class DocxExportService : IDocxExportService
 
                 wordRow.Append(wordCell);
             }
-            tableWord.Append(wordRow);
+            wordTable.Append(wordRow);
         }
 
-        container.Append(tableWord);
+        container.Append(wordTable);
 
         // Word always expects a paragraph after a table before more content.
         container.Append(new Paragraph());
