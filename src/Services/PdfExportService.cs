@@ -216,8 +216,8 @@ public sealed class PdfExportService : IPdfExportService
             // This catch-all must stay last, because more specific container types such as
             // QuoteBlock, ListBlock and Table derive from ContainerBlock and would otherwise be
             // flattened without their formatting.
-            case ContainerBlock:
-                foreach (var child in (ContainerBlock)block)
+            case ContainerBlock children:
+                foreach (var child in children)
                     RenderBlock(child, container, inQuote);
                 break;
         }
