@@ -34,7 +34,7 @@ public partial class MainWindow : Window
     // and interpolates in between. When the anchors cannot be matched, scrolling falls
     // back to a proportional map.
     private readonly List<int> _srcHeadingLines = new();   // 1-based source line of each heading
-    private readonly List<double> _prevHeadingY = new();   // same index: its rendered y, 0..extent
+    private readonly List<double> _previewHeadingY = new(); // same index: its rendered y, 0..extent
     private bool _anchorsValid;
     private MainWindowViewModel? _vm;
 
@@ -251,7 +251,7 @@ public partial class MainWindow : Window
     {
         if (_anchorsValid) return;
         _srcHeadingLines.Clear();
-        _prevHeadingY.Clear();
+        _previewHeadingY.Clear();
 
         // Source side: a linear scan for ATX headings (levels 1-3), skipping fenced code.
         var srcLines = (_editor.Text ?? string.Empty).Split('\n');
@@ -275,11 +275,11 @@ public partial class MainWindow : Window
         if (panel is not null)
             foreach (var child in panel.Children)
                 if (child is CTextBlock t && t.FontSize > 15)
-                    _prevHeadingY.Add(((Visual)child).Bounds.Y);
+                    _previewHeadingY.Add(t.Bounds.Y);
 
         // Both collections are in document order; the model is only used when they pair up.
         _anchorsValid = _srcHeadingLines.Count > 0
-            && _srcHeadingLines.Count == _prevHeadingY.Count;
+            && _srcHeadingLines.Count == _previewHeadingY.Count;
     }
 
     /// <summary>
@@ -309,7 +309,7 @@ public partial class MainWindow : Window
     // Source-to-rendered map, exact at each anchor heading and linear between them.
     private double PreviewYForLine(int line)
     {
-        var a = _srcHeadingLines; var b = _prevHeadingY;
+        var a = _srcHeadingLines; var b = _previewHeadingY;
         var extent = _previewScroll!.Extent.Height;
         // Before the first heading, line 1 maps to y 0 and the first heading's line to its own y;
         // e.g. heading on line 11 at y 300 puts line 6 at y 150.
@@ -339,7 +339,7 @@ public partial class MainWindow : Window
     // Rendered y to source line, the reverse of PreviewYForLine over the same model.
     private int LineForPreviewY(double y)
     {
-        var a = _srcHeadingLines; var b = _prevHeadingY;
+        var a = _srcHeadingLines; var b = _previewHeadingY;
         var extent = _previewScroll!.Extent.Height;
         // The reverse map clamps nothing itself; lines outside the document are clamped later by
         // ScrollEditorToLine.
@@ -353,8 +353,8 @@ public partial class MainWindow : Window
         for (var i = 0; i < b.Count - 1; i++)
             if (y < b[i + 1])
             {
-                var s2 = b[i + 1] - b[i];
-                var f = s2 > 0 ? (y - b[i]) / s2 : 0d;
+                var span = b[i + 1] - b[i];
+                var f = span > 0 ? (y - b[i]) / span : 0d;
                 return (int)Math.Round(a[i] + f * (a[i + 1] - a[i]));
             }
         var last = b.Count - 1;
