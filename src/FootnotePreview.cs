@@ -166,16 +166,16 @@ internal static class FootnotePreview
             // convert.
             return markdown;
         }
-        var taggedFootnotes = new HashSet<Footnote>();
+        var groupedFootnotes = new HashSet<Footnote>();
         foreach (FootnoteGroup group in document.OfType<FootnoteGroup>())
         {
             foreach (Footnote footnote in group.OfType<Footnote>())
             {
-                taggedFootnotes.Add(footnote);
+                groupedFootnotes.Add(footnote);
             }
         }
-        var forcedRanges = new List<(int Start, int End, string Replacement)>();
-        var emptyRanges = new List<(int Start, int End)>();
+        var replacements = new List<(int Start, int End, string Replacement)>();
+        var removedDefinitions = new List<(int Start, int End)>();
         var processedDefinitions = new HashSet<Footnote>();
         foreach (FootnoteLinkReferenceDefinition definition in definitions)
         {
@@ -192,15 +192,15 @@ internal static class FootnotePreview
                 continue;
             }
             int afterColon = definitionColonEnd + 1; // text span start
-            int urlEnd = Math.Max(afterColon, footnote.Span.IsEmpty ? afterColon : footnote.Span.End + 1);
-            if (!taggedFootnotes.Contains(footnote))
+            int footnoteEnd = Math.Max(afterColon, footnote.Span.IsEmpty ? afterColon : footnote.Span.End + 1);
+            if (!groupedFootnotes.Contains(footnote))
             {
                 // A removed definition also takes one trailing "\r\n" or "\n", so no empty line is
                 // left behind.
-                int endOfLine = urlEnd;
+                int endOfLine = footnoteEnd;
                 if (endOfLine < preparedMarkdown.Length && preparedMarkdown[endOfLine] == '\r') { endOfLine++; }
                 if (endOfLine < preparedMarkdown.Length && preparedMarkdown[endOfLine] == '\n') { endOfLine++; }
-                emptyRanges.Add((definitionStart, endOfLine));
+                removedDefinitions.Add((definitionStart, endOfLine));
                 continue;
             }
             string superscript = Superscript(footnote.Order);
@@ -211,7 +211,7 @@ internal static class FootnotePreview
             {
                 // A '\r' before the break lies inside the replaced range, so it is written back
                 // with the replacement; the '\n' itself stays outside the range.
-                forcedRanges.Add((definitionStart, firstLineEnd, superscript + (firstLineEnd > 0 && preparedMarkdown[firstLineEnd - 1] == '\r' ? "\r" : "")));
+                replacements.Add((definitionStart, firstLineEnd, superscript + (firstLineEnd > 0 && preparedMarkdown[firstLineEnd - 1] == '\r' ? "\r" : "")));
             }
             else
             {
@@ -222,18 +222,18 @@ internal static class FootnotePreview
                 {
                     contentStart++;
                 }
-                forcedRanges.Add((definitionStart, contentStart, superscript + " "));
+                replacements.Add((definitionStart, contentStart, superscript + " "));
             }
             // Devam satırlarının girintisi (en çok 4 boşluk ya da bir sekme) kaldırılır.
             int lineScan = firstLineEnd + 1;
-            while (lineScan < urlEnd)
+            while (lineScan < footnoteEnd)
             {
                 int cursor = lineScan;
                 for (; cursor < preparedMarkdown.Length && (cursor - lineScan) < 4 && preparedMarkdown[cursor] == ' '; cursor++) { }
                 if (cursor == lineScan && cursor < preparedMarkdown.Length && preparedMarkdown[cursor] == '\t') { cursor++; }
                 if (cursor > lineScan)
                 {
-                    forcedRanges.Add((lineScan, cursor, string.Empty));
+                    replacements.Add((lineScan, cursor, string.Empty));
                 }
                 int nextLineBreak = preparedMarkdown.IndexOf('\n', lineScan);
                 // No further line break means the last line was reached.
@@ -248,7 +248,7 @@ internal static class FootnotePreview
                 continue;
             }
             // Span.End is inclusive, hence +1 for the exclusive end.
-            forcedRanges.Add((link.Span.Start, link.Span.End + 1, Superscript(link.Footnote.Order)));
+            replacements.Add((link.Span.Start, link.Span.End + 1, Superscript(link.Footnote.Order)));
         }
         foreach (HtmlInline separator in document.Descendants<HtmlInline>())
         {
@@ -260,26 +260,26 @@ internal static class FootnotePreview
             // and elsewhere the separator is removed.
             bool flankedByLinks = separator.PreviousSibling is FootnoteLink
                 && separator.NextSibling is FootnoteLink;
-            forcedRanges.Add((
+            replacements.Add((
                 separator.Span.Start,
                 separator.Span.End + 1,
                 flankedByLinks ? " " : string.Empty));
         }
-        foreach ((int DefinitionStart, int DefinitionEnd) region in emptyRanges)
+        foreach (var region in removedDefinitions)
         {
-            forcedRanges.Add((region.DefinitionStart, region.DefinitionEnd, string.Empty));
+            replacements.Add((region.Start, region.End, string.Empty));
         }
         // Ranges sort by start, and on equal starts the longer range comes first. A range starting
         // before the last end is then dropped, so an outer replacement swallows nested ones.
-        forcedRanges.Sort((a, b) => a.Start == b.Start ? (b.End - b.Start).CompareTo(a.End - a.Start) : a.Start.CompareTo(b.Start));
+        replacements.Sort((a, b) => a.Start == b.Start ? (b.End - b.Start).CompareTo(a.End - a.Start) : a.Start.CompareTo(b.Start));
         var builder = new StringBuilder(preparedMarkdown.Length);
         int previousIndex = 0;
-        foreach ((int Start, int End, string Replacement) in forcedRanges)
+        foreach ((int start, int end, string replacement) in replacements)
         {
-            if (Start >= previousIndex)
+            if (start >= previousIndex)
             {
-                builder.Append(preparedMarkdown, previousIndex, Start - previousIndex).Append(Replacement);
-                previousIndex = End;
+                builder.Append(preparedMarkdown, previousIndex, start - previousIndex).Append(replacement);
+                previousIndex = end;
             }
         }
         builder.Append(preparedMarkdown, previousIndex, preparedMarkdown.Length - previousIndex);
