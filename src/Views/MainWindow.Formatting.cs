@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using System.Text.RegularExpressions;
 using Avalonia.Controls;
 
 namespace MarkdownPreview.Views;
@@ -11,16 +12,16 @@ public partial class MainWindow : Window
         var text = lines.Where(l => l.Trim().Length > 0).ToList();
         // Bullets are removed only when every non-blank line already has one; a mixed selection
         // gets "- " added to every non-blank line, including bulleted ones.
-        bool allBulleted = text.Count > 0 && text.All(l => System.Text.RegularExpressions.Regex.IsMatch(l, @"^\s*[-*+]\s+"));
+        bool allBulleted = text.Count > 0 && text.All(l => Regex.IsMatch(l, @"^\s*[-*+]\s+"));
         return lines.Select(l => l.Trim().Length == 0 ? l
-            : allBulleted ? System.Text.RegularExpressions.Regex.Replace(l, @"^(\s*)[-*+]\s+", "$1") : "- " + l).ToArray();
+            : allBulleted ? Regex.Replace(l, @"^(\s*)[-*+]\s+", "$1") : "- " + l).ToArray();
     }
 
     private static string[] ToggleNumbers(string[] lines)
     {
         var text = lines.Where(l => l.Trim().Length > 0).ToList();
-        if (text.Count > 0 && text.All(l => System.Text.RegularExpressions.Regex.IsMatch(l, @"^\s*\d+\.\s+")))
-            return lines.Select(l => l.Trim().Length == 0 ? l : System.Text.RegularExpressions.Regex.Replace(l, @"^(\s*)\d+\.\s+", "$1")).ToArray();
+        if (text.Count > 0 && text.All(l => Regex.IsMatch(l, @"^\s*\d+\.\s+")))
+            return lines.Select(l => l.Trim().Length == 0 ? l : Regex.Replace(l, @"^(\s*)\d+\.\s+", "$1")).ToArray();
         int n = 1;
         // Only non-blank lines are counted, so blank lines keep their place without using a
         // number.
@@ -30,9 +31,9 @@ public partial class MainWindow : Window
     private static string[] ToggleQuote(string[] lines)
     {
         var text = lines.Where(l => l.Trim().Length > 0).ToList();
-        bool allQuoted = text.Count > 0 && text.All(l => System.Text.RegularExpressions.Regex.IsMatch(l, @"^\s*>\s?"));
+        bool allQuoted = text.Count > 0 && text.All(l => Regex.IsMatch(l, @"^\s*>\s?"));
         // Blank lines are also prefixed or stripped here.
-        return lines.Select(l => allQuoted ? System.Text.RegularExpressions.Regex.Replace(l, @"^(\s*)>\s?", "$1") : "> " + l).ToArray();
+        return lines.Select(l => allQuoted ? Regex.Replace(l, @"^(\s*)>\s?", "$1") : "> " + l).ToArray();
     }
 
     private void InsertLink(bool image)
