@@ -35,9 +35,9 @@ public class App : Application
                 // again on the next launch only if the first-run state was not recorded.
                 try
                 {
-                    if (MarkdownPreview.Services.FileAssociationService.IsFirstRun())
+                    if (FileAssociationService.IsFirstRun())
                     {
-                        MarkdownPreview.Services.FileAssociationService.RegisterForCurrentUser();
+                        FileAssociationService.RegisterForCurrentUser();
                     }
                 }
                 catch
